@@ -21,9 +21,11 @@ namespace Evrerel.Core
 
             JsonArray groups = new JsonArray();
             var conn = this._db.Database.GetDbConnection();
+            var isOpen = (conn.State == ConnectionState.Open);
             try
             {
-                conn.Open();
+                if (!isOpen)
+                    conn.Open();
 
                 using (var command = conn.CreateCommand())
                 {
@@ -69,7 +71,8 @@ namespace Evrerel.Core
             }
             finally
             {
-                conn.Close();
+                if (!isOpen)
+                    conn.Close();
             }
 
             return groups == null ? null : JsonSerializer.Deserialize<IEnumerable<T>>(groups);

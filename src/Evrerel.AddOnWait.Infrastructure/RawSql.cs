@@ -174,11 +174,12 @@ namespace Evrerel.Core
             JsonArray groups = new JsonArray();
             var conn = this._db.Database.GetDbConnection();
 
-        
+            var isOpen = (conn.State == ConnectionState.Open);
             try
             {
 
-                await conn.OpenAsync();
+                if (!isOpen)
+                    await conn.OpenAsync();
 
                 using (var command = conn.CreateCommand())
                 {
@@ -244,7 +245,8 @@ namespace Evrerel.Core
             }
             finally
             {
-                conn.Close();
+                if (!isOpen)
+                    conn.Close();
             }
             return result;
         }
@@ -275,11 +277,13 @@ namespace Evrerel.Core
 
             var conn = this._db.Database.GetDbConnection();
 
+            var isOpen = (conn.State == ConnectionState.Open);
             try
             {
 
 
-                await conn.OpenAsync();
+                if (!isOpen)
+                    await conn.OpenAsync();
 
 
                 using (var command = conn.CreateCommand())
@@ -305,7 +309,8 @@ namespace Evrerel.Core
             finally
             {
 
-                conn.Close();
+                if (!isOpen)
+                    conn.Close();
 
             }
             return result.ToArray();
@@ -608,7 +613,7 @@ namespace Evrerel.Core
 
 
 
-                    var reader = await command.ExecuteReaderAsync();
+                    using var reader = await command.ExecuteReaderAsync();
                     int colQty = reader.FieldCount;
                     string[] columnNames = new string[colQty];
                     for (int i = 0; i < colQty; i++)

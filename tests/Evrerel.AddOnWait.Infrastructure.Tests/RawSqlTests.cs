@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
@@ -49,6 +50,14 @@ namespace Evrerel.AddOnWait.Infrastructure.Tests
             return name;
         }
 
+        // Opens RawSql's own connection, as other code may before a call; the call must leave it open.
+        DbConnection OpenConnection()
+        {
+            var database = ((RawSql<TestContext>)rawSql)._db.Database;
+            database.OpenConnection();
+            return database.GetDbConnection();
+        }
+
         static DbParameter[] Id(object id) => new DbParameter[] { new SqlParameter("@id", id) };
 
         [Fact]
@@ -81,6 +90,9 @@ namespace Evrerel.AddOnWait.Infrastructure.Tests
             Assert.Equal(new[] { "Id", "Name" }, result["Columns"].AsArray().Select(c => (string)c["Name"]));
             Assert.Equal(typeof(string).AssemblyQualifiedName, (string)result["Columns"][1]["AssemblyQualifiedName"]);
             Assert.Equal("[{\"Id\":1,\"Name\":\"a\"}]", result["Table"].ToJsonString());
+            var conn = OpenConnection();
+            Assert.Equal(2, (await rawSql.SqlQueryWithHeaderAsync($"select Id from {table}", null))["Table"].AsArray().Count);
+            Assert.Equal(ConnectionState.Open, conn.State);
         }
 
         [Fact]
@@ -90,6 +102,9 @@ namespace Evrerel.AddOnWait.Infrastructure.Tests
             var sql = $"select Id, Name from {table} where Id=@id";
             Assert.Equal("b", (await rawSql.SqlQueryAsync<Item>(sql, Id(2))).Single().Name);
             Assert.Equal(1, rawSql.SqlQuery<Item>(sql, Id(1)).Single().Id);
+            var conn = OpenConnection();
+            Assert.Equal(2, rawSql.SqlQuery<Item>(sql, Id(2)).Single().Id);
+            Assert.Equal(ConnectionState.Open, conn.State);
         }
 
         [Fact]
@@ -98,6 +113,9 @@ namespace Evrerel.AddOnWait.Infrastructure.Tests
             var table = await Table();
             Assert.Equal(Columns, await rawSql.GetTableColumnNameAsync(table));
             Assert.Equal(Columns.Where(c => c != "Total"), await rawSql.GetUptableColumnNameAsync(table));
+            var conn = OpenConnection();
+            Assert.Equal(Columns, await rawSql.GetTableColumnNameAsync(table));
+            Assert.Equal(ConnectionState.Open, conn.State);
         }
 
         [Fact]
@@ -145,6 +163,10 @@ namespace Evrerel.AddOnWait.Infrastructure.Tests
             Assert.True(await rawSql.ExistsRowAsync(table, "2"));
             Assert.False(await rawSql.ExistsRowAsync(table, "9"));
             Assert.False(await rawSql.ExistsRowAsync("Missing", "1"));
+            var conn = OpenConnection();
+            Assert.True(await rawSql.ExistsRowAsync(table, "2"));
+            Assert.True(await rawSql.ExistsRowAsync(table, "1"));
+            Assert.Equal(ConnectionState.Open, conn.State);
         }
 
         [Fact]
