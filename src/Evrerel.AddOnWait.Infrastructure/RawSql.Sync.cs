@@ -30,8 +30,7 @@ namespace Evrerel.Core
                 using (var command = conn.CreateCommand())
                 {
 
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
 
                     if (sqlParams != null && sqlParams.Count() > 0)
                     {

@@ -49,8 +49,7 @@ namespace Evrerel.Core
                     }
 
 
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
 
                     if (sqlParams != null && sqlParams.Count() > 0)
                     {
@@ -119,8 +118,7 @@ namespace Evrerel.Core
 
 
 
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
 
                     if (sqlParams != null && sqlParams.Count() > 0)
                     {
@@ -183,8 +181,7 @@ namespace Evrerel.Core
 
                 using (var command = conn.CreateCommand())
                 {
-                    string query = sql;
-                    command.CommandText = query;
+                    command.CommandText = sql;
 
 
                     if (sqlParams != null && sqlParams.Count() > 0)
@@ -381,7 +378,7 @@ namespace Evrerel.Core
             }));
         }
 
-        public async Task<int> InsertAsync(string tableName , System.Collections.Generic.IDictionary<string, object> field)
+        public async Task<int> InsertAsync(string tableName , IDictionary<string, object> field)
         {
             string insertSql = @"insert into {0}({1}) values({2})";
 
@@ -415,8 +412,7 @@ namespace Evrerel.Core
 
                 if (f.Value is string && f.Value.ToString() == "" || f.Value == null)
                 {
-                    SqlParameter p = new SqlParameter(valueParam, DBNull.Value);
-                    sqlParams.Add(p);
+                    sqlParams.Add(new SqlParameter(valueParam, DBNull.Value));
 
                 }
                 else
@@ -434,7 +430,7 @@ namespace Evrerel.Core
 
         }
 
-        public async Task<int> UpdateAsync(string tableName, System.Collections.Generic.IDictionary<string, object> field, System.Collections.Generic.IDictionary<string, object> filter)
+        public async Task<int> UpdateAsync(string tableName, IDictionary<string, object> field, IDictionary<string, object> filter)
         {
 
             string updateSql = @"update {0} set {1} where {2}";
@@ -466,8 +462,7 @@ namespace Evrerel.Core
 
                 if (f.Value is string && f.Value.ToString() == "" || f.Value == null)
                 {
-                    SqlParameter p = new SqlParameter(valueParam, DBNull.Value);
-                    sqlParams.Add(p);
+                    sqlParams.Add(new SqlParameter(valueParam, DBNull.Value));
 
                 }
                 else
@@ -494,8 +489,7 @@ namespace Evrerel.Core
 
                 if (p.Value is string && p.Value.ToString() == "" || p.Value == null)
                 {
-                    SqlParameter p2 = new SqlParameter(valueParam, DBNull.Value);
-                    sqlParams.Add(p2);
+                    sqlParams.Add(new SqlParameter(valueParam, DBNull.Value));
 
                 }
                 else
@@ -508,14 +502,13 @@ namespace Evrerel.Core
             string sql = string.Format(updateSql, QuoteTableName(tableName), cols, filters);
 
 
-            SqlParameter[] parameter = sqlParams.ToArray();
   
             return await this._db.Database.ExecuteSqlRawAsync(sql, sqlParams);
 
         }
 
 
-        public async Task<int> DeleteAsync(string tableName, System.Collections.Generic.IDictionary<string, object> filter)
+        public async Task<int> DeleteAsync(string tableName, IDictionary<string, object> filter)
         {
             if (filter == null || filter.Count ==0)
             {
@@ -551,8 +544,7 @@ namespace Evrerel.Core
 
                 if (p.Value is string && p.Value.ToString() == "" || p.Value == null)
                 {
-                    SqlParameter p2 = new SqlParameter(valueParam, DBNull.Value);
-                    sqlParams.Add(p2);
+                    sqlParams.Add(new SqlParameter(valueParam, DBNull.Value));
 
                 }
                 else
@@ -570,7 +562,7 @@ namespace Evrerel.Core
 
         }
 
-        public async Task<int> DeleteAsync(string tableName, string whereFilter, System.Collections.Generic.IEnumerable<DbParameter> sqlParameter)
+        public async Task<int> DeleteAsync(string tableName, string whereFilter, IEnumerable<DbParameter> sqlParameter)
         {
 
             if (string.IsNullOrWhiteSpace(whereFilter))
