@@ -19,7 +19,7 @@ namespace Evrerel.Core
 
 
 
-            JsonArray groups = new JsonArray();
+            JsonArray rows = new JsonArray();
             var conn = this._db.Database.GetDbConnection();
             var isOpen = (conn.State == ConnectionState.Open);
             try
@@ -56,7 +56,7 @@ namespace Evrerel.Core
                                 var field = JsonNode.Parse(JsonSerializer.Serialize((value is DBNull) ? null : value));
                                 row.Add(columnNames[i], field);
                             }
-                            groups.Add(row);
+                            rows.Add(row);
                         }
 
                     }
@@ -74,7 +74,7 @@ namespace Evrerel.Core
                     conn.Close();
             }
 
-            return groups == null ? null : JsonSerializer.Deserialize<IEnumerable<T>>(groups);
+            return rows == null ? null : JsonSerializer.Deserialize<IEnumerable<T>>(rows);
         }
 
 

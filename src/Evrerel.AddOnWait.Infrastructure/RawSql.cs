@@ -34,7 +34,7 @@ namespace Evrerel.Core
 
         public async Task<JsonObject> SqlQueryAsync(string sql, string resultKey, DbParameter[] sqlParams)
         {
-            JsonArray groups = new JsonArray();
+            JsonArray rows = new JsonArray();
             var conn = this._db.Database.GetDbConnection();
 
             var isOpen = (conn.State == ConnectionState.Open);
@@ -75,7 +75,7 @@ namespace Evrerel.Core
                                 var field = JsonNode.Parse(JsonSerializer.Serialize((value is DBNull) ? null : value));
                                 row.Add(columnNames[i], field);
                             }
-                            groups.Add(row);
+                            rows.Add(row);
                         }
 
              
@@ -98,14 +98,14 @@ namespace Evrerel.Core
             }
 
             var result = new JsonObject();
-            result.Add(resultKey, groups);
+            result.Add(resultKey, rows);
             return result;
         }
 
 
         public async Task<JsonArray> SqlQueryAsync( string sql,DbParameter[] sqlParams)
         {
-            JsonArray groups = new JsonArray();
+            JsonArray rows = new JsonArray();
    
             var conn = this._db.Database.GetDbConnection();
             var isOpen = (conn.State == ConnectionState.Open);
@@ -144,7 +144,7 @@ namespace Evrerel.Core
                                 var field = JsonNode.Parse(JsonSerializer.Serialize((value is DBNull) ? null : value));
                                 row.Add(columnNames[i], field);
                             }
-                            groups.Add(row);
+                            rows.Add(row);
                         }
 
                      
@@ -161,7 +161,7 @@ namespace Evrerel.Core
                     conn.Close();
             }
 
-            return groups;
+            return rows;
         }
 
 
@@ -169,7 +169,7 @@ namespace Evrerel.Core
         {
             JsonObject result = new JsonObject();
 
-            JsonArray groups = new JsonArray();
+            JsonArray rows = new JsonArray();
             var conn = this._db.Database.GetDbConnection();
 
             var isOpen = (conn.State == ConnectionState.Open);
@@ -222,7 +222,7 @@ namespace Evrerel.Core
                                 row.Add(columnNames[i], field);
 
                             }
-                            groups.Add(row);
+                            rows.Add(row);
 
 
 
@@ -230,7 +230,7 @@ namespace Evrerel.Core
 
                         }
                     }
-                    result.Add("Table", groups);
+                    result.Add("Table", rows);
                    
                     reader.Close();
                     reader.Dispose();
@@ -668,8 +668,8 @@ namespace Evrerel.Core
                     {
                         if (reader.Read())
                         {
-                            var d = reader[0];
-                            if (string.IsNullOrEmpty(d.ToString()))
+                            var objectId = reader[0];
+                            if (string.IsNullOrEmpty(objectId.ToString()))
                             {
                                 result = false;
                             }
