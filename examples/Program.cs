@@ -1,4 +1,4 @@
-// Example: a caller's part. Run it against SQL Server, or against the stand-in in stubs/SqlServer, e.g.
+// Example: wires up IRawSql as a caller does and calls it. Run it against SQL Server, or against the stand-in in stubs/SqlServer, e.g.
 // dotnet run --project examples -- "Server=127.0.0.1,1433;Database=demo;User Id=sa;Password=any;Encrypt=False"
 using System;
 using System.Collections.Generic;
